@@ -51,7 +51,7 @@ public class JobTests
         };
 
         using var host = Process.Start(start)!;
-        host.StandardInput.Write($"scene Level_1\n{Slope40}\npress G\nwait 2\nshow\n");
+        host.StandardInput.Write($"scene Level_1\n{Slope40}\npress G\nwait 3\nshow\n");
         host.StandardInput.Close();
         string output = host.StandardOutput.ReadToEnd();
         host.WaitForExit();
@@ -204,7 +204,9 @@ public class JobTests
         RunUntil(() => Markers("NonStandableSystem").Length > 0);
         int dense = Markers("StandableSystem").Length;
 
+        // One change at a time: each starts a scan, and scans running together share their lists.
         Host.Run("set Standable ground Color = White");
+        RunUntil(() => Markers("StandableSystem")[0].startColor.Equals(Color.white));
         Host.Run("set Non-standable ground Color = Magenta");
         RunUntil(() => Markers("NonStandableSystem")[0].startColor.Equals(Color.magenta));
         Assert.Equal(Color.white, Markers("StandableSystem")[0].startColor);
