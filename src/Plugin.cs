@@ -76,6 +76,9 @@ public class Plugin : BaseUnityPlugin
     private bool _isContinuousModeActive = false;
     private Vector3Int _lastContinuousSnappedPos3D = Vector3Int.zero;
     private Coroutine _activeScanCoroutine = null;
+    // Each scan takes the next id; one whose id is no longer current ends at its next yield, so a
+    // stop or a newer scan is never undone by a scan still spread over frames.
+    private int _currentScanId = 0;
 
     internal enum Mode { Toggle, Trigger, FadeAway, Continuous }
     internal enum StandableColor { White, Green }
@@ -115,8 +118,9 @@ public class Plugin : BaseUnityPlugin
     {
         Log.LogMessage($"[Foothold] Mode configuration changed to: {configMode.Value}");
 
-        // Any running scan loop is stopped first, so a mode change can't leave two continuous
-        // loops writing to the same systems.
+        // Any running scan loop and scan are stopped first, so a mode change can't leave two
+        // continuous loops, or an old scan, writing to the same systems.
+        _currentScanId++;
         if (_activeScanCoroutine != null)
         {
             StopCoroutine(_activeScanCoroutine);
@@ -202,6 +206,7 @@ public class Plugin : BaseUnityPlugin
                     _activeNonStandableFadeCoroutine = null;
                 }
 
+                _currentScanId++;
                 if (_standableParticleSystem != null) _standableParticleSystem.Clear();
                 if (_nonStandableParticleSystem != null) _nonStandableParticleSystem.Clear();
                 return;
@@ -226,6 +231,7 @@ public class Plugin : BaseUnityPlugin
         else
         {
             Log.LogMessage("[Foothold] Continuous Mode: DEACTIVATED.");
+            _currentScanId++;
             if (_activeScanCoroutine != null)
             {
                 StopCoroutine(_activeScanCoroutine);
@@ -267,9 +273,10 @@ public class Plugin : BaseUnityPlugin
     private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
         _columnCache.Clear();
-        // Coroutines on this plugin survive scene loads, so the loop is stopped and the cache,
-        // which holds hits from the old scene, is emptied.
+        // Coroutines on this plugin survive scene loads, so the loop and any scan are stopped and
+        // the cache, which holds hits from the old scene, is emptied.
         _isContinuousModeActive = false;
+        _currentScanId++;
         if (_activeScanCoroutine != null)
         {
             StopCoroutine(_activeScanCoroutine);
@@ -289,6 +296,11 @@ public class Plugin : BaseUnityPlugin
         // Rebuilding on every level scene replaces the old visualiser; destroying the parent also
         // removes both child systems.
         if (_particleSystemObject != null) Destroy(_particleSystemObject);
+        // Materials and textures are not freed along with the objects that use them.
+        if (_proceduralDonutMaterial != null) Destroy(_proceduralDonutMaterial.GetTexture("_BaseMap"));
+        if (_proceduralDonutMaterial != null) Destroy(_proceduralDonutMaterial);
+        if (_proceduralCrossMaterial != null) Destroy(_proceduralCrossMaterial.GetTexture("_BaseMap"));
+        if (_proceduralCrossMaterial != null) Destroy(_proceduralCrossMaterial);
 
         _particleSystemObject = new GameObject("Foothold_ParticleVisualizer");
 
@@ -409,6 +421,7 @@ public class Plugin : BaseUnityPlugin
 
     private IEnumerator PerformSlidingWindowScan(Vector3 centerPosition)
     {
+        int scanId = ++_currentScanId;
         Vector2Int centerSnapped2D = SnapToGrid2D(centerPosition);
         _centerWorldPosBuffer.x = centerSnapped2D.x * SnapSize;
         _centerWorldPosBuffer.y = centerPosition.y;
@@ -554,6 +567,9 @@ public class Plugin : BaseUnityPlugin
                 if (_budgetTimer.Elapsed.TotalMilliseconds > 1.5)
                 {
                     yield return null;
+                    // The lists and buffers are shared, so a scan that was stopped or overtaken
+                    // ends here.
+                    if (scanId != _currentScanId) yield break;
                     _budgetTimer.Restart();
                 }
             }

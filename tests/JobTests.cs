@@ -138,6 +138,17 @@ public class JobTests
         Press("F");
         Wait(0.1f);
         Assert.Empty(Markers("StandableSystem"));
+
+        // The press that clears also ends a rescan still spread over frames (many colliders make
+        // it slow), here one that a colour change started.
+        Press("F");
+        RunUntil(() => Markers("StandableSystem").Length > 0);
+        for (int i = 0; i < 20; i++) Host.Run($"tri 40 {i} 40  41 {i} 40  40 {i} 41");
+        Host.Run("camera 10 0 0");
+        Host.Run("set Standable ground Color = White");
+        Press("F");
+        Wait(5f);
+        Assert.Empty(Markers("StandableSystem"));
     }
 
     [Fact]
@@ -192,6 +203,18 @@ public class JobTests
         Press("F");
         RunUntil(() => Markers("StandableSystem").Length > 0);
         Assert.NotEmpty(Markers("StandableSystem"));
+
+        // Stopping the loop while its scan is still spread over frames (many colliders make it
+        // slow) stops that scan too, so the cleared systems stay empty.
+        for (int i = 0; i < 20; i++) Host.Run($"tri 40 {i} 40  41 {i} 40  40 {i} 41");
+        foreach (string stop in new[] { "press F", "set Activation Mode = Trigger", "scene Level_2" })
+        {
+            Host.Run("set Activation Mode = Trigger");
+            Host.Run("set Activation Mode = Continuous");
+            Host.Run(stop);
+            Wait(5f);
+            Assert.Empty(Markers("StandableSystem"));
+        }
     }
 
     [Fact]
@@ -204,7 +227,6 @@ public class JobTests
         RunUntil(() => Markers("NonStandableSystem").Length > 0);
         int dense = Markers("StandableSystem").Length;
 
-        // One change at a time: each starts a scan, and scans running together share their lists.
         Host.Run("set Standable ground Color = White");
         RunUntil(() => Markers("StandableSystem")[0].startColor.Equals(Color.white));
         Host.Run("set Non-standable ground Color = Magenta");
