@@ -22,10 +22,10 @@ public class Plugin : BaseUnityPlugin
 
     internal static ManualLogSource Log { get; private set; } = null!;
 
-    // 🚜 OPT 1: Propagates raycast evaluation results down the grid columns vertically
+    // Hits of each grid column, kept so later scans over the same cells need no new raycasts
     private Dictionary<int, FixedColumnData> _columnCache = new Dictionary<int, FixedColumnData>();
 
-    // 🚜 Pre-allocated loop buffers to completely eliminate managed memory allocation
+    // Buffers reused by every scan, so scans don't allocate
     private RaycastHit[] _raycastHitBuffer = new RaycastHit[10];
 
     private int[] _keyPruneArrayBuffer = new int[1000];
@@ -35,7 +35,7 @@ public class Plugin : BaseUnityPlugin
     private Vector3 _raycastOriginBuffer = Vector3.zero;
     private Vector3 _centerWorldPosBuffer = Vector3.zero;
 
-    // ✨ GC Eliminators: Reused particle buffers
+    // Particle lists and arrays reused by every scan
     private List<ParticleSystem.Particle> _standableParticlesList = new List<ParticleSystem.Particle>(25000);
 
     private List<ParticleSystem.Particle> _nonStandableParticlesList = new List<ParticleSystem.Particle>(25000);
@@ -179,10 +179,9 @@ public class Plugin : BaseUnityPlugin
 
     private void ExecuteSingleTriggerScan()
     {
-        // Mathematically bypass execution if continuous screening mode is running
+        // A single scan does nothing while continuous mode is running
         if (_isContinuousModeActive) return;
 
-        // Execute strict Toggle condition logic
         if (configMode.Value == Mode.Toggle)
         {
             // Toggle state is read from the live particle count, so markers that were cleared some
@@ -249,7 +248,7 @@ public class Plugin : BaseUnityPlugin
     {
         Vector3 lastScanActualPosition = Camera.main.transform.position;
 
-        // Execute immediate survey scan
+        // Scan at once, then again each time the camera has moved far enough
         yield return StartCoroutine(PerformSlidingWindowScan(lastScanActualPosition));
 
         while (_isContinuousModeActive)
@@ -261,7 +260,6 @@ public class Plugin : BaseUnityPlugin
 
             Vector3 currentPosition = Camera.main.transform.position;
 
-            // Check floating point squared magnitudes field mathematically
             if ((currentPosition - lastScanActualPosition).sqrMagnitude >= (TravelThreshold * TravelThreshold))
             {
                 lastScanActualPosition = currentPosition;
@@ -369,15 +367,14 @@ public class Plugin : BaseUnityPlugin
         colorOverLifetime.enabled = false;
     }
 
-    // 🚜 ZERO-ALLOCATION LOCAL HELPER EXECUTION BLOCK
-    // Computes continuous geometry columns line-by-line without allocating logs or Linq layouts
+    // Casts one ray down a grid column and keeps its steep hits in the worker buffer
     private void CalculateVerticalColumnData(Vector3 raycastOrigin, float raycastDistance)
     {
         // The worker buffer is shared across all columns, so its count must be reset before each
         // column is filled.
         _columnWorkerBufferCount = 0;
 
-        // Step A: Execute raw high-performance, allocation-free raycast array lookup
+        // Every hit down the column, without allocating
         int hitCount = Physics.RaycastNonAlloc(
             raycastOrigin,
             Vector3.down,
@@ -387,7 +384,6 @@ public class Plugin : BaseUnityPlugin
             QueryTriggerInteraction.Ignore
         );
 
-        // Step B: Sequential filtering loop mapping nodes along the vertical column stack
         for (int i = 0; i < hitCount; i++)
         {
             // The result buffer holds 10 entries, so later hits in the column are dropped.
@@ -427,7 +423,7 @@ public class Plugin : BaseUnityPlugin
         _centerWorldPosBuffer.y = centerPosition.y;
         _centerWorldPosBuffer.z = centerSnapped2D.y * SnapSize;
 
-        // Perspective raycast trace parameter properties
+        // Rays start yRange above the centre and reach yRange below it
         float raycastStartY = _centerWorldPosBuffer.y + yRange;
         float raycastDistance = yRange * 2f;
         // 625 is 25 squared, so columns and hits farther than 25 units from the camera are
@@ -476,16 +472,15 @@ public class Plugin : BaseUnityPlugin
 
         float xPos, zPos;
 
-        // 🚜 OPT 2: Explicitly split grid matrices into independent X and Z nested traverse loops
         for (xPos = -xRange; xPos <= xRange; xPos += xFreq)
         {
             for (zPos = -zRange; zPos <= zRange; zPos += zFreq)
             {
-                // Bypass floating-point addition inside localized mapping spaces
+                // Grid keys are whole cell indices, so float steps can't drift between scans
                 int xGridKey = centerSnapped2D.x + Mathf.RoundToInt(xPos * InvSnapSize);
                 int zGridKey = centerSnapped2D.y + Mathf.RoundToInt(zPos * InvSnapSize);
 
-                // 🚜 OPT 3: Bit-Shifting Compression (Packs 3 integers into a single structural int32 primitive)
+                // Packs 3 integers into one int
                 // xGridKey gets 10 bits (0-1023)
                 // zGridKey gets 10 bits (0-1023)
                 // centerPosition.y scaled by 2 gets 12 bits
@@ -500,7 +495,6 @@ public class Plugin : BaseUnityPlugin
 
                     CalculateVerticalColumnData(_raycastOriginBuffer, raycastDistance);
 
-                    // Direct index assignments to structure properties using zero-allocations
                     columnData = new FixedColumnData { HitCount = Mathf.Min(_columnWorkerBufferCount, 10) };
                     if (columnData.HitCount >= 1) columnData.Hit1 = _columnWorkerBuffer[0];
                     if (columnData.HitCount >= 2) columnData.Hit2 = _columnWorkerBuffer[1];
@@ -516,7 +510,6 @@ public class Plugin : BaseUnityPlugin
                     _columnCache[uniqueIntKey] = columnData;
                 }
 
-                // Sequential processing matching structure hit iteration layouts
                 for (int i = 0; i < columnData.HitCount; i++)
                 {
                     CachedResult result = (i == 0) ? columnData.Hit1 :
@@ -575,7 +568,7 @@ public class Plugin : BaseUnityPlugin
             }
         }
 
-        // 🌊 🟢 SMOOTH STANDABLE FADE EXECUTION BLOCK
+        // Show the standable markers, and in FadeAway start their fade
         int stdCount = _standableParticlesList.Count;
         if (_standableParticleSystem != null)
         {
@@ -601,7 +594,7 @@ public class Plugin : BaseUnityPlugin
             }
         }
 
-        // 🌊 🔴 SMOOTH NON-STANDABLE FADE EXECUTION BLOCK
+        // Show the non-standable markers, and in FadeAway start their fade
         int nonCount = _nonStandableParticlesList.Count;
         if (_nonStandableParticleSystem != null)
         {
@@ -626,13 +619,13 @@ public class Plugin : BaseUnityPlugin
         }
     }
 
-    // 🎚 Smooth continuous luminance dimming sequence helper
+    // Waits 3 seconds, then dims the standable markers to nothing over 1 second
     private IEnumerator SmoothStandableFadeRoutine(ParticleSystem targetSystem, ParticleSystem.Particle[] systemBuffer, int particleCount)
     {
         yield return new WaitForSeconds(3.0f);
 
         float elapsedFadeTime = 0f;
-        float fadeDuration = 1.0f; // Smooth 1.0s curve interpolation
+        float fadeDuration = 1.0f;
         Color baseConfigColor = _standableColorValue;
 
         while (elapsedFadeTime < fadeDuration)
@@ -655,7 +648,7 @@ public class Plugin : BaseUnityPlugin
                     baseConfigColor.r * luminanceFactor,
                     baseConfigColor.g * luminanceFactor,
                     baseConfigColor.b * luminanceFactor,
-                    1.0f // Force alpha opaque to completely bypass transparent mode blue blending
+                    1.0f
                 );
             }
             targetSystem.SetParticles(systemBuffer, particleCount);
@@ -669,13 +662,13 @@ public class Plugin : BaseUnityPlugin
         _activeStandableFadeCoroutine = null;
     }
 
-    // 🌊 Smooth continuous luminance dimming sequence helper
+    // Waits 3 seconds, then dims the non-standable markers to nothing over 1 second
     private IEnumerator SmoothNonStandableFadeRoutine(ParticleSystem targetSystem, ParticleSystem.Particle[] systemBuffer, int particleCount)
     {
         yield return new WaitForSeconds(3.0f);
 
         float elapsedFadeTime = 0f;
-        float fadeDuration = 1.0f; // Smooth 1.0s curve interpolation
+        float fadeDuration = 1.0f;
         Color baseConfigColor = _nonStandableColorValue;
 
         while (elapsedFadeTime < fadeDuration)
@@ -692,7 +685,7 @@ public class Plugin : BaseUnityPlugin
                     baseConfigColor.r * luminanceFactor,
                     baseConfigColor.g * luminanceFactor,
                     baseConfigColor.b * luminanceFactor,
-                    1.0f // Force alpha opaque to completely bypass transparent mode blue blending
+                    1.0f
                 );
             }
             targetSystem.SetParticles(systemBuffer, particleCount);
@@ -737,7 +730,7 @@ public class Plugin : BaseUnityPlugin
             "Continuous: Press once to activate repeat scanning. Press again to stop.");
     }
 
-    // 🚜 Step A: Cache-Bound Snap-to-Grid methods
+    // Grid cells are half a unit; positions are rounded to cell indices
     private Vector2Int SnapToGrid2D(Vector3 position)
     {
         // The tiny bias pushes values that land exactly on a .5 boundary upward, since
@@ -752,9 +745,9 @@ public class Plugin : BaseUnityPlugin
     private Vector3Int SnapToGrid(Vector3 position)
     {
         return new Vector3Int(
-            Mathf.RoundToInt((position.x * InvSnapSize) + 0.000001f), // Scaled by 2 to fix X-axis drift
+            Mathf.RoundToInt((position.x * InvSnapSize) + 0.000001f),
             Mathf.RoundToInt((position.y * InvSnapSize) + 0.000001f),
-            Mathf.RoundToInt((position.z * InvSnapSize) + 0.000001f)  // Scaled by 2 to fix Z-axis drift
+            Mathf.RoundToInt((position.z * InvSnapSize) + 0.000001f)
         );
     }
 
