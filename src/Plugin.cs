@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
-using LayerMask = UnityEngine.LayerMask;
 
 namespace MyFoothold;
 
@@ -92,11 +91,10 @@ public class Plugin : BaseUnityPlugin
 
     private void Awake()
     {
-        Log = base.Logger;
+        Log = Logger;
         Instance = this;
 
-        ColoredLogging.LogColorM(Log, "          Plugin " + Name + " " + Version + " is loading...",
-            ConsoleColor.Magenta);
+        Log.LogColorM("          Plugin " + Name + " " + Version + " is loading...");
 
         BindConfig();
 
@@ -106,7 +104,7 @@ public class Plugin : BaseUnityPlugin
         configMode.SettingChanged += ConfigMode_SettingChanged;
         IndicatorDensityMultiplier.SettingChanged += IndicatorDensityMultiplier_SettingChanged;
 
-        ColoredLogging.LogColorC(Log, "          Plugin " + Name + " " + Version + " is loaded!", ConsoleColor.Cyan);
+        Log.LogColorC("          Plugin " + Name + " " + Version + " is loaded!");
     }
 
     private void IndicatorDensityMultiplier_SettingChanged(object? sender, EventArgs e)
@@ -380,7 +378,7 @@ public class Plugin : BaseUnityPlugin
             Vector3.down,
             _raycastHitBuffer,
             raycastDistance,
-            (int)_terrainLayerMask,
+            _terrainLayerMask,
             QueryTriggerInteraction.Ignore
         );
 
