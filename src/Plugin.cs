@@ -527,8 +527,8 @@ public class Plugin : BaseUnityPlugin
                     // A hit is shown as standable only if its collider permits standing and its
                     // slope is under 50 degrees; slopes of 30 degrees or less never reach this
                     // point.
-                    bool isRoadSlopeValid = result.IsStandable && (result.Angle < 50.0f);
-                    Color particleColor = isRoadSlopeValid ? _standableColorValue : _nonStandableColorValue;
+                    bool isStandableSlope = result.IsStandable && (result.Angle < 50.0f);
+                    Color particleColor = isStandableSlope ? _standableColorValue : _nonStandableColorValue;
                     float visualNormalOffset = 0.15f;
                     // Markers are lifted 0.15 units along the surface normal so they don't sink
                     // into the slope they mark.
@@ -546,7 +546,7 @@ public class Plugin : BaseUnityPlugin
                     // copy brightens the marker, so density 3 triples the light.
                     for (int d = 0; d < IndicatorDensityMultiplier.Value; d++)
                     {
-                        if (isRoadSlopeValid)
+                        if (isStandableSlope)
                             _standableParticlesList.Add(particle);
                         else
                             _nonStandableParticlesList.Add(particle);
@@ -769,7 +769,6 @@ public class Plugin : BaseUnityPlugin
         // 26.
         float outerRadius = size * 0.46f;
         float innerRadius = size * 0.24f;
-        Color blackBase = new Color(0, 0, 0, 1);
 
         for (int x = 0; x < size; x++)
         {
@@ -781,7 +780,7 @@ public class Plugin : BaseUnityPlugin
                 if (dist <= outerRadius && dist >= innerRadius)
                     tex.SetPixel(x, y, Color.white);
                 else
-                    tex.SetPixel(x, y, blackBase);
+                    tex.SetPixel(x, y, Color.black);
             }
         }
 
@@ -793,10 +792,8 @@ public class Plugin : BaseUnityPlugin
     {
         var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
         int max = size - 1;
-        // The line half-width reuses yRange, so the cross lines are 10 pixels wide on each side of
-        // the diagonals; changing yRange also changes this texture.
-        float thickness = yRange;
-        var blackbase = new Color(0, 0, 0, 1);
+        // The cross lines reach 10 pixels on each side of the diagonals.
+        float thickness = 10f;
 
         for (int x = 0; x < size; x++)
         {
@@ -810,7 +807,7 @@ public class Plugin : BaseUnityPlugin
                 if (distToNearestLine <= thickness)
                     tex.SetPixel(x, y, Color.white);
                 else
-                    tex.SetPixel(x, y, blackbase);
+                    tex.SetPixel(x, y, Color.black);
             }
         }
 
